@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -380,5 +381,25 @@ internal class AnaPencere : Form
         Size = new Size(470, 720);
         Rectangle bx = Screen.FromControl(this).WorkingArea;
         Location = new Point(bx.X + (bx.Width - Width) / 2, bx.Y + (bx.Height - Height) / 2);
+    }
+}
+
+//=================================================================
+// BAŞLANGIÇ — ayarlar App.config (appSettings) dosyasından okunur:
+// Adres, Terminal, IsKolu. Yeniden başlatılan örnek de aynı dosyayı okur.
+//=================================================================
+internal static class Program
+{
+    [STAThread]
+    private static void Main()
+    {
+        String adres = ConfigurationManager.AppSettings["Adres"];
+        Boolean terminal;
+        Boolean.TryParse(ConfigurationManager.AppSettings["Terminal"], out terminal);
+        String isKolu = ConfigurationManager.AppSettings["IsKolu"];
+        if (!String.IsNullOrEmpty(isKolu)) AnaPencere.IsKolu = isKolu;
+
+        Application.EnableVisualStyles();
+        Application.Run(new AnaPencere(adres, terminal));
     }
 }
