@@ -260,7 +260,9 @@ namespace Microsoft.Web.WebView2.Core
                     belge.PrinterSettings.Copies = (Int16)ayar.Copies;
                     PageSettings sayfa = belge.DefaultPageSettings;
                     sayfa.Landscape = ayar.Orientation == CoreWebView2PrintOrientation.Landscape;
-                    sayfa.PaperSize = new PaperSize("Ozel", Yuzde(ayar.PageWidth), Yuzde(ayar.PageHeight));
+                    // Kâğıt dik tutulur; yatay yazdırmada çevrilir.
+                    Int32 en = Yuzde(ayar.PageWidth), boy = Yuzde(ayar.PageHeight);
+                    sayfa.PaperSize = new PaperSize("Ozel", Math.Min(en, boy), Math.Max(en, boy));
                     sayfa.Margins = new Margins(Yuzde(ayar.MarginLeft), Yuzde(ayar.MarginRight), Yuzde(ayar.MarginTop), Yuzde(ayar.MarginBottom));
                     belge.PrintPage += (s, e) =>
                     {
