@@ -145,8 +145,8 @@ internal class AnaPencere : Form
 
             // Çeviri, kenar çubuğu, otomatik oturum açma, otomatik doldurma, senkronizasyon
             // ve arka plan ağ/bileşen güncelleme özellikleri kapatılır.
-            Microsoft.Web.WebView2.Core.CoreWebView2EnvironmentOptions ortamAyar =
-                new Microsoft.Web.WebView2.Core.CoreWebView2EnvironmentOptions(
+            CoreWebView2EnvironmentOptions ortamAyar =
+                new CoreWebView2EnvironmentOptions(
                     "--disable-features=Translate,msEdgeSidebar,msImplicitSignin,msIdentityWebViewImplicitSignIn,EdgeIdentityFeatures,EdgeAutofill,msWalletCheckout,msEdgeShoppingIO,msEdgeSyncPromo,EdgeCollections,msAADSSO,msSingleSignOnOSForPrimaryAccountIsShared,IdentityManager,msEdgeIdentityAuth,msEdgeWebViewImplicitSignIn " +
                     "--no-first-run --no-default-browser-check " +
                     "--disable-sync --disable-signin-promo --no-service-autorun " +
@@ -187,14 +187,14 @@ internal class AnaPencere : Form
             }
             catch { }
 
-            Microsoft.Web.WebView2.Core.CoreWebView2Environment ortam =
-                await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null, kullaniciVerisi, ortamAyar);
+            CoreWebView2Environment ortam =
+                await CoreWebView2Environment.CreateAsync(null, kullaniciVerisi, ortamAyar);
             await gorunum.EnsureCoreWebView2Async(ortam);
 
-            Microsoft.Web.WebView2.Core.CoreWebView2 w = gorunum.CoreWebView2;
+            CoreWebView2 w = gorunum.CoreWebView2;
 
             // Sağ tık menüsü, durum çubuğu vb. tarayıcı işaretlerini gizle
-            Microsoft.Web.WebView2.Core.CoreWebView2Settings ayar = w.Settings;
+            CoreWebView2Settings ayar = w.Settings;
             ayar.AreDefaultContextMenusEnabled = false;
             ayar.IsStatusBarEnabled = false;
             // Tarayıcı kısayol tuşları açık, kaydırarak gezinme kapalı.
@@ -206,9 +206,9 @@ internal class AnaPencere : Form
             // Kamera ve mikrofon izin sorarsa otomatik onayla
             w.PermissionRequested += (s2, e2) =>
             {
-                if (e2.PermissionKind == Microsoft.Web.WebView2.Core.CoreWebView2PermissionKind.Camera ||
-                    e2.PermissionKind == Microsoft.Web.WebView2.Core.CoreWebView2PermissionKind.Microphone)
-                    e2.State = Microsoft.Web.WebView2.Core.CoreWebView2PermissionState.Allow;
+                if (e2.PermissionKind == CoreWebView2PermissionKind.Camera ||
+                    e2.PermissionKind == CoreWebView2PermissionKind.Microphone)
+                    e2.State = CoreWebView2PermissionState.Allow;
             };
 
             // Microsoft hesap giriş sayfalarına gezinmeyi sessizce iptal et.
@@ -318,14 +318,14 @@ internal class AnaPencere : Form
         try
         {
             String[] p = ileti.Split('\t');
-            Microsoft.Web.WebView2.Core.CoreWebView2PrintSettings ayar = ortam.CreatePrintSettings();
+            CoreWebView2PrintSettings ayar = ortam.CreatePrintSettings();
             if (p.Length > 1 && p[1].Length > 0) ayar.PrinterName = p[1];
             Int32 kopya = 1;
             if (p.Length > 2) Int32.TryParse(p[2], out kopya);
             if (kopya < 1) kopya = 1;
             ayar.Copies = kopya;
             if (p.Length > 3 && p[3] == "yatay")
-                ayar.Orientation = Microsoft.Web.WebView2.Core.CoreWebView2PrintOrientation.Landscape;
+                ayar.Orientation = CoreWebView2PrintOrientation.Landscape;
             ayar.PageWidth = Mm(p, 4, 210);
             ayar.PageHeight = Mm(p, 5, 297);
             Double ustAlt = Mm(p, 6, 12);
@@ -342,10 +342,10 @@ internal class AnaPencere : Form
             if (olcekYuzde < 25) olcekYuzde = 100;
             if (olcekYuzde > 200) olcekYuzde = 200;
             ayar.ScaleFactor = olcekYuzde / 100d;
-            Microsoft.Web.WebView2.Core.CoreWebView2PrintStatus sonuc = await w.PrintAsync(ayar);
-            if (sonuc == Microsoft.Web.WebView2.Core.CoreWebView2PrintStatus.Succeeded)
+            CoreWebView2PrintStatus sonuc = await w.PrintAsync(ayar);
+            if (sonuc == CoreWebView2PrintStatus.Succeeded)
                 w.PostWebMessageAsString("yazdir-tamam");
-            else if (sonuc == Microsoft.Web.WebView2.Core.CoreWebView2PrintStatus.PrinterUnavailable)
+            else if (sonuc == CoreWebView2PrintStatus.PrinterUnavailable)
                 w.PostWebMessageAsString("yazdir-hata\t" + "Yazici bulunamadi ya da hazir degil");
             else
                 w.PostWebMessageAsString("yazdir-hata\t" + "Yazdirma tamamlanamadi");
