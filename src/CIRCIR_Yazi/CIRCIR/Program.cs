@@ -301,7 +301,7 @@ internal class AnaPencere : Form
         if (tus == Keys.F11)
         {
             FormBorderStyle = (FormBorderStyle == FormBorderStyle.None) ? FormBorderStyle.Sizable : FormBorderStyle.None;
-            WindowState = (FormBorderStyle == FormBorderStyle.None) ? FormWindowState.Maximized : FormWindowState.Maximized;
+            WindowState = FormWindowState.Maximized;
             return true;
         }
         return base.ProcessCmdKey(ref m, tus);
