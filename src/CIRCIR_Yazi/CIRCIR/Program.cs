@@ -158,19 +158,19 @@ internal class AnaPencere : Form
             // tüm dosyalar, Default altında da Local Storage dışındaki her şey silinir.
             try
             {
-                String dil = Path.Combine(kullaniciVerisi, "EBWebView");
-                if (Directory.Exists(dil))
+                String ebWebViewYol = Path.Combine(kullaniciVerisi, "EBWebView");
+                if (Directory.Exists(ebWebViewYol))
                 {
-                    foreach (String altK in Directory.GetDirectories(dil))
+                    foreach (String altK in Directory.GetDirectories(ebWebViewYol))
                     {
                         if (Path.GetFileName(altK).Equals("Default", StringComparison.OrdinalIgnoreCase)) continue;
                         try { Directory.Delete(altK, true); } catch { }
                     }
-                    foreach (String dosy in Directory.GetFiles(dil))
+                    foreach (String dosy in Directory.GetFiles(ebWebViewYol))
                     {
                         try { File.Delete(dosy); } catch { }
                     }
-                    String defYol = Path.Combine(dil, "Default");
+                    String defYol = Path.Combine(ebWebViewYol, "Default");
                     if (Directory.Exists(defYol))
                     {
                         foreach (String altK in Directory.GetDirectories(defYol))
@@ -379,8 +379,8 @@ internal class AnaPencere : Form
         WindowState = FormWindowState.Normal;
         MinimumSize = new Size(430, 560);
         Size = new Size(470, 720);
-        Rectangle bx = Screen.FromControl(this).WorkingArea;
-        Location = new Point(bx.X + (bx.Width - Width) / 2, bx.Y + (bx.Height - Height) / 2);
+        Rectangle alan = Screen.FromControl(this).WorkingArea;
+        Location = new Point(alan.X + (alan.Width - Width) / 2, alan.Y + (alan.Height - Height) / 2);
     }
 }
 
