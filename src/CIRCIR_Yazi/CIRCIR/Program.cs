@@ -42,7 +42,7 @@ internal class AnaPencere : Form
         // İŞ KOLUNA ÖZEL SİMGE. Yoksa varsayılan circir.ico.
         try
         {
-            String sim = IsKolu == "MISIR" ? "misir.ico" : (IsKolu == "YA\u011e" ? "yag.ico" : "circir.ico");
+            String sim = IsKolu == "MISIR" ? "misir.ico" : (IsKolu == "YAĞ" ? "yag.ico" : "circir.ico");
             String simYol = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app", sim);
             if (!File.Exists(simYol)) simYol = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app", "circir.ico");
             if (File.Exists(simYol)) Icon = new Icon(simYol);
